@@ -29,6 +29,15 @@ namespace QualeNo
 
         public LogManager()
         {
+            try
+            {
+                sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QualeNo.log"), true);
+                swdebug = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QualeNoDebug.log"), true);
+            }
+            catch (Exception)
+            {
+
+            }
         }
 
         /// <summary>
