@@ -132,12 +132,12 @@ static void *ControlLoop(void *unused)
 
         if (control == SERVICE_CONTROL_STOP || control == SERVICE_CONTROL_SHUTDOWN)
         {
+            /* The service has stopped: mono-service ends the process and removes its lock file. */
+            unlink(fifoPath);
+            kill(getpid(), SIGTERM);
             break;
         }
     }
-    /* The service has stopped: mono-service ends the process and removes its lock file. */
-    unlink(fifoPath);
-    kill(getpid(), SIGTERM);
     return NULL;
 }
 
