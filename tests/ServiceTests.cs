@@ -21,6 +21,8 @@ namespace Tests
         const string Unlock = "14 8";
         const string LogOff = "14 6";
         const string LogOn = "14 5";
+        const string ConsoleDisconnect = "14 2";
+        const string ConsoleConnect = "14 1";
         const string Pause = "2 0";
         const string Continue = "3 0";
         const string PenOptionSubKey = @"SOFTWARE\Quavilor\QuavilorSettings\PenOption";
@@ -53,11 +55,12 @@ namespace Tests
         }
 
         [Fact]
-        public void LockAndLogOffHoldAirCommandBack_UnlockAndLogOnReleaseIt()
+        public void LockLogOffAndDisconnectHoldAirCommandBack_UnlockLogOnAndConnectReleaseIt()
         {
             StartService();
             HoldBackThenRelease(Lock, Unlock);
             HoldBackThenRelease(LogOff, LogOn);
+            HoldBackThenRelease(ConsoleDisconnect, ConsoleConnect);
             Send(PenOut);
             StopService();
 

@@ -125,7 +125,6 @@ namespace QualeNo
                         {
                             // Lock, log off and any disconnect block the pop-up tools until a
                             // later unlock, logon or connect.
-                            case QualeNo.WTS.CONSOLE_CONNECT:
                             case QualeNo.WTS.CONSOLE_DISCONNECT:
                             case QualeNo.WTS.REMOTE_DISCONNECT:
                             case QualeNo.WTS.SESSION_LOGOFF:
@@ -135,6 +134,7 @@ namespace QualeNo
                                     SPenManager.Instance.UpdateSPenMonitorStatus();
                                 }
                                 break;
+                            case QualeNo.WTS.CONSOLE_CONNECT:
                             case QualeNo.WTS.REMOTE_CONNECT:
                             case QualeNo.WTS.SESSION_LOGON:
                             case QualeNo.WTS.SESSION_UNLOCK:
