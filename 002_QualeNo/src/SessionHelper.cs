@@ -62,6 +62,7 @@ namespace QualeNo
 
             IntPtr serverHande = IntPtr.Zero;
             IntPtr ppSessionInfo = IntPtr.Zero;
+            IntPtr ppBuffer = IntPtr.Zero;
 
             UInt32 bytesReturned;
             UInt32 count;
@@ -91,13 +92,13 @@ namespace QualeNo
                     serverHande,
                     sessionInfo.SessionID,
                     wtsInfoClass,
-                    out ppSessionInfo,
+                    out ppBuffer,
                     out bytesReturned))
                 {
                     // An empty buffer is still freed below, but it is not parsed.
                     if (bytesReturned > 0)
                     {
-                        WTSINFOEX wtsInfoEx = Marshal.PtrToStructure<WTSINFOEX>(ppSessionInfo);
+                        WTSINFOEX wtsInfoEx = Marshal.PtrToStructure<WTSINFOEX>(ppBuffer);
 
                         var sessionFlags = wtsInfoEx.Data.WTSInfoExLevel1.SessionFlags;
                         var sessionState = wtsInfoEx.Data.WTSInfoExLevel1.SessionState;
@@ -113,7 +114,7 @@ namespace QualeNo
                             {
                                 // Freed here because the break skips the free call at the end of
                                 // the loop body.
-                                WTSFreeMemory(ppSessionInfo);
+                                WTSFreeMemory(ppBuffer);
                                 result = true;
                                 break;
                             }
@@ -127,7 +128,7 @@ namespace QualeNo
                         }
                     }
 
-                    WTSFreeMemory(ppSessionInfo);
+                    WTSFreeMemory(ppBuffer);
                 }
                 else
                 {
@@ -137,6 +138,8 @@ namespace QualeNo
                     break;
                 }
             }
+
+            WTSFreeMemory(ppSessionInfo);
 
             // When no session was flagged, the active session is checked through the registry. If
             // its logged-on SID differs from the last logged-on SID, it is treated as locked. A
