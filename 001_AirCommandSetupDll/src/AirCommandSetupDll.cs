@@ -107,6 +107,11 @@ namespace AirCommandSetupDll
             catch (Exception)
             {
             }
+            finally
+            {
+                subkey?.Close();
+                Key.Close();
+            }
             base.Uninstall(savedState);
         }
     }
