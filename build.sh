@@ -4,6 +4,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build -c Release -v q QualeNo.slnx
-out=002_QualeNo/bin/Release/net48
+out=QualeNo/bin/Release/net48
 gcc -Wall -shared -fPIC -pthread -o "$out/libwin32.so" stubs/win32/win32.c
 cp stubs/win32/QualeNo.exe.config stubs/AirCommand.exe "$out/"

@@ -34,7 +34,7 @@ namespace Tests
 
         public ServiceTests()
         {
-            string built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "002_QualeNo", "bin", "Release", "net48");
+            string built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "QualeNo", "bin", "Release", "net48");
             Directory.CreateDirectory(Path.Combine(folder, "tmp"));
             // The build's own logs, left by a run of the service from there, stay behind.
             foreach (string file in Directory.GetFiles(built).Where(f => !f.EndsWith(".log")))
