@@ -167,7 +167,6 @@ namespace QualeNo
         /// <returns></returns>
         public static String GetLastLoggedOnUserSid()
         {
-            var result = string.Empty;
             return RegistryHelper.GetLocalMachineString(LogonUserSidSubKey, "LastLoggedOnUserSID");
         }
 
@@ -176,7 +175,6 @@ namespace QualeNo
         /// </summary>
         public static String GetSelectedUserSid()
         {
-            var result = string.Empty;
             return RegistryHelper.GetLocalMachineString(LogonUserSidSubKey, "SelectedUserSID");
         }
 
@@ -185,7 +183,6 @@ namespace QualeNo
         /// </summary>
         public static String GetSessionSid(int sessionId)
         {
-            var result = string.Empty;
             // Each session has its own subkey named after its numeric id, for example session 2
             // reads ...\LogonUI\SessionData\2.
             return RegistryHelper.GetLocalMachineString($"{SessionDataSubKey}\\{sessionId}", "LoggedOnUserSID");
@@ -203,7 +200,7 @@ namespace QualeNo
 
             // A zero server handle targets the local machine. If the query fails, an empty string
             // is returned.
-            if (WTSQuerySessionInformation(IntPtr.Zero, WTSGetActiveConsoleSessionId(), SessionHelper.WTS_INFO_CLASS.WTSUserName, out buffer, out bytesReturned))
+            if (WTSQuerySessionInformation(IntPtr.Zero, WTSGetActiveConsoleSessionId(), WTS_INFO_CLASS.WTSUserName, out buffer, out bytesReturned))
             {
                 result = Marshal.PtrToStringUni(buffer);
                 WTSFreeMemory(buffer);
