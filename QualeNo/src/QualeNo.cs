@@ -87,7 +87,7 @@ namespace QualeNo
         private int ServiceControlHandler(int control, int eventType, IntPtr eventData, IntPtr context)
         {
             SERVICE_CONTROL sControl = (SERVICE_CONTROL)control;
-            LogManager.Instance.Info(this, sControl.ToString() ?? "");
+            LogManager.Instance.Info(this, sControl.ToString());
 
             switch (sControl)
             {
@@ -125,20 +125,20 @@ namespace QualeNo
                         {
                             // Lock, log off and any disconnect block the pop-up tools until a
                             // later unlock, logon or connect.
-                            case QualeNo.WTS.CONSOLE_DISCONNECT:
-                            case QualeNo.WTS.REMOTE_DISCONNECT:
-                            case QualeNo.WTS.SESSION_LOGOFF:
-                            case QualeNo.WTS.SESSION_LOCK:
+                            case WTS.CONSOLE_DISCONNECT:
+                            case WTS.REMOTE_DISCONNECT:
+                            case WTS.SESSION_LOGOFF:
+                            case WTS.SESSION_LOCK:
                                 {
                                     SPenManager.Instance.CanLaunchAirCommand = false;
                                     SPenManager.Instance.UpdateSPenMonitorStatus();
                                 }
                                 break;
-                            case QualeNo.WTS.CONSOLE_CONNECT:
-                            case QualeNo.WTS.REMOTE_CONNECT:
-                            case QualeNo.WTS.SESSION_LOGON:
-                            case QualeNo.WTS.SESSION_UNLOCK:
-                            case QualeNo.WTS.SESSION_REMOTE_CONTROL:
+                            case WTS.CONSOLE_CONNECT:
+                            case WTS.REMOTE_CONNECT:
+                            case WTS.SESSION_LOGON:
+                            case WTS.SESSION_UNLOCK:
+                            case WTS.SESSION_REMOTE_CONTROL:
                             // Anything not listed, including SESSION_CREATE, SESSION_TERMINATE and
                             // unknown codes, allows the tools again. Events from any session
                             // change this one shared flag.
