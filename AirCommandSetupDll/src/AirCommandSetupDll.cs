@@ -101,7 +101,7 @@ namespace AirCommandSetupDll
             {
                 if (subkey != null)
                 {
-                    subkey.SetValue("FirstRun", (int)0x00, RegistryValueKind.DWord);
+                    subkey.SetValue("FirstRun", 0, RegistryValueKind.DWord);
                 }
             }
             catch (Exception)
